@@ -36,12 +36,10 @@ namespace CRDebug
 				streamWriter.WriteLine(val);
 				streamWriter.Flush();
 			}
-			// This calls the TextBox directly, without Invoke, even for lines from the comm
-			// thread.
 			try {
 				// An ArgumentOutOfRangeException from AppendText is ignored and the line is lost
 				// from the pane.
-				control.AppendText(val + "\r\n");
+				Append(val + "\r\n");
 			} catch (System.ArgumentOutOfRangeException) {}
 		}
 		
@@ -52,8 +50,19 @@ namespace CRDebug
 				streamWriter.Flush();
 			}
 			try {
-				control.AppendText(val);
+				Append(val);
 			} catch (System.ArgumentOutOfRangeException) {}
+		}
+		
+		private delegate void AppendProc(string val);
+
+		private void Append(string val)
+		{
+			// A line written on another thread (the comm thread) reaches the TextBox on its own thread.
+			if (control.InvokeRequired)
+				control.BeginInvoke(new AppendProc(Append), new object[] {val});
+			else
+				control.AppendText(val);
 		}
 		
 		public override System.Text.Encoding Encoding

@@ -160,15 +160,16 @@ namespace CRDebug
 				{
 				while (true)
 				{
-					socket.Receive(headerdata, 5, 0);
+					// A client that closes its socket without QUIT ends the session as a socket error does.
+					if (socket.Receive(headerdata, 5, 0) == 0)
+						throw new SocketException((int) SocketError.ConnectionReset);
 					token = Encoding.ASCII.GetString(headerdata, 0, 4);
 					
 					// receive rest of packet if necessary
 					if (headerdata[4] > 0)
 						socket.Receive(packetdata, (int) headerdata[4], 0);
-					// The reader spans the whole 256-byte buffer, so bytes left from an earlier
-					// packet lie past the current payload.
-					BinaryReader br = new BinaryReader(new MemoryStream(packetdata), Encoding.ASCII);
+					// The reader spans only the current payload, so no bytes of an earlier packet are read.
+					BinaryReader br = new BinaryReader(new MemoryStream(packetdata, 0, headerdata[4]), Encoding.ASCII);
 
 					if (token == "DECL")
 					{
@@ -202,8 +203,7 @@ namespace CRDebug
 							
 							case DataType.FloatVector:
 								int nElements = br.ReadInt32();
-								// Rejects a count larger than the floats left in the buffer. With
-								// the reader at position 20, (256 - 20) / 4 = 59 elements at most.
+								// Rejects a count larger than the floats left in the packet.
 								if (nElements < 0 || nElements > (br.BaseStream.Length - br.BaseStream.Position) / sizeof(float))
 									throw new InvalidDataException("invalid vector length " + nElements);
 								FloatVector fvec = new FloatVector(nElements);

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Data;
 using System.Text;
-using Microsoft.Data.Odbc;
+using System.Data.Odbc;
 
 namespace CRDebug
 {
@@ -405,13 +405,13 @@ namespace CRDebug
 								VariableDef varDef = DebuggerCore.varDefs[ic - 1];
 								switch (varDef.type)
 								{
-									case DataType.INT:
+									case DataType.String:
 										DebuggerCore.DT_SetValue(ic, rdr.GetString(ic));
 										break;
-									case DataType.FLOAT:
+									case DataType.Float:
 										DebuggerCore.DT_SetValue(ic, rdr.GetFloat(ic));
 										break;
-									case DataType.FLOATVECTOR:
+									case DataType.FloatVector:
 										DebuggerCore.DT_SetValue(ic, FloatVector.FromString(rdr.GetString(ic)));
 										break;
 								}
