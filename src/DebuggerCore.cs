@@ -118,7 +118,9 @@ namespace CRDebug
 							
 							Encoding.ASCII.GetBytes("RPOK", 0, 4, buffer, 0);
 							buffer[4] = 0;
-							socket.Send(buffer, 5, 0);
+							// A session that ended in a reset has no socket to reply on.
+							if (socket.Connected)
+								socket.Send(buffer, 5, 0);
 						}
 						else
 						{
@@ -160,14 +162,12 @@ namespace CRDebug
 				{
 				while (true)
 				{
-					// A client that closes its socket without QUIT ends the session as a socket error does.
-					if (socket.Receive(headerdata, 5, 0) == 0)
-						throw new SocketException((int) SocketError.ConnectionReset);
+					ReceiveAll(headerdata, 5);
 					token = Encoding.ASCII.GetString(headerdata, 0, 4);
 					
 					// receive rest of packet if necessary
 					if (headerdata[4] > 0)
-						socket.Receive(packetdata, (int) headerdata[4], 0);
+						ReceiveAll(packetdata, (int) headerdata[4]);
 					// The reader spans only the current payload, so no bytes of an earlier packet are read.
 					BinaryReader br = new BinaryReader(new MemoryStream(packetdata, 0, headerdata[4]), Encoding.ASCII);
 
@@ -230,6 +230,21 @@ namespace CRDebug
 						MainForm.instance.BeginInvoke(sendStop);
 			}
 			
+			/// <summary>
+			/// Reads size bytes, however many segments they arrive in. A client that closes its
+			/// socket without QUIT ends the session as a socket error does.
+			/// </summary>
+			private void ReceiveAll(byte[] data, int size)
+			{
+				for (int got = 0; got < size; )
+				{
+					int n = socket.Receive(data, got, size - got, 0);
+					if (n == 0)
+						throw new SocketException((int) SocketError.ConnectionReset);
+					got += n;
+				}
+			}
+
 			public void Dispose()
 			{
 				if (listener != null)
@@ -253,10 +268,13 @@ namespace CRDebug
 
 		/// <summary>
 		/// The name is added to varDefs even when the type matches no case and no column is
-		/// created. A repeated name makes Columns.Add throw.
+		/// created. A name declared again, as by the next session of the same activation, keeps
+		/// its column.
 		/// </summary>
 		public static void DT_AddColumn(string name, DataType type)
 		{
+			if (dataTable.Columns.Contains(name))
+				return;
 			varDefs.Add(name, type);
 			switch (type) {
 			case DataType.String:

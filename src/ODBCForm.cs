@@ -250,8 +250,12 @@ namespace CRDebug
 					c_btnRetr.Enabled = c_btnSend.Enabled = c_tables.Enabled = true;
 					c_btnConn.Enabled = false;
 				}
-				catch (OdbcException ex)
+				// A malformed connection string fails in the constructor, with an ArgumentException.
+				catch (Exception ex)
 				{
+					// A connection left open by a failed attempt is not kept for the next one.
+					if (conn != null)
+						conn.Close();
 					MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
 			}
@@ -323,8 +327,12 @@ namespace CRDebug
 						// execute query
 						cmd.CommandText = insert.ToString() + queryValues.ToString();
 						cmd.Parameters.Clear();
+						// An unset cell is stored as NULL, and numbers are written culture-independent.
 						for (int i = 0; i < DebuggerCore.dataTable.Columns.Count; i++)
-							cmd.Parameters.Add(new OdbcParameter("p" + i, Convert.ToString(DebuggerCore.dataTable.Rows[f][i])));
+						{
+							object cell = DebuggerCore.dataTable.Rows[f][i];
+							cmd.Parameters.Add(new OdbcParameter("p" + i, cell is DBNull ? cell : Convert.ToString(cell, System.Globalization.CultureInfo.InvariantCulture)));
+						}
 						cmd.ExecuteNonQuery();
 					}
 					// Kill table schema info if any
@@ -402,6 +410,9 @@ namespace CRDebug
 							// parse variables from database column to datatable columns
 							for (int ic = 1; ic < rdr.FieldCount; ic++)
 							{
+								// a NULL cell stays unset
+								if (rdr.IsDBNull(ic))
+									continue;
 								VariableDef varDef = DebuggerCore.varDefs[ic - 1];
 								switch (varDef.type)
 								{

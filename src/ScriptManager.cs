@@ -16,22 +16,29 @@ namespace CRDebug
 		{
 			StreamReader sr = new StreamReader(scriptFile, Encoding.ASCII);
 			ht = new Hashtable(16);
-			// parse input file
-			string line;
-			while ((line = sr.ReadLine()) != null)
+			// Closed even when a repeated key or a read error ends the parse.
+			try
 			{
-				// remove comments
-				int comm = line.IndexOf("//");
-				// Text after "//" is dropped; lines left empty or without '=' are skipped.
-				if (comm != -1) line = line.Substring(0, comm);
-				if (line.Length == 0) continue;
-				// parse into table
-				int eq = line.IndexOf('=');
-				if (eq == -1) continue;
-				// Hashtable.Add throws on a repeated key, so a duplicate key aborts loading.
-				ht.Add(line.Substring(0, eq), line.Substring(eq + 1));
+				// parse input file
+				string line;
+				while ((line = sr.ReadLine()) != null)
+				{
+					// remove comments
+					int comm = line.IndexOf("//");
+					// Text after "//" is dropped; lines left empty or without '=' are skipped.
+					if (comm != -1) line = line.Substring(0, comm);
+					if (line.Length == 0) continue;
+					// parse into table
+					int eq = line.IndexOf('=');
+					if (eq == -1) continue;
+					// Hashtable.Add throws on a repeated key, so a duplicate key aborts loading.
+					ht.Add(line.Substring(0, eq), line.Substring(eq + 1));
+				}
 			}
-			sr.Close();
+			finally
+			{
+				sr.Close();
+			}
 		}
 
 		public string Get(string key)

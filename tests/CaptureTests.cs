@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,7 +14,7 @@ namespace CRDebug.Tests
 		// The program being debugged: packets of a 4-byte token, a length byte and the payload.
 		class Client
 		{
-			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			public Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 			public Client(int port)
 			{
@@ -22,6 +23,11 @@ namespace CRDebug.Tests
 			}
 
 			public void Send(string token, params object[] values)
+			{
+				socket.Send(Packet(token, values));
+			}
+
+			public byte[] Packet(string token, params object[] values)
 			{
 				MemoryStream payload = new MemoryStream();
 				BinaryWriter bw = new BinaryWriter(payload, Encoding.ASCII);
@@ -35,7 +41,7 @@ namespace CRDebug.Tests
 				packet.Write(Encoding.ASCII.GetBytes(token), 0, 4);
 				packet.WriteByte((byte) payload.Length);
 				payload.WriteTo(packet);
-				socket.Send(packet.ToArray());
+				return packet.ToArray();
 			}
 
 			// The reply's token, or "" when the host has closed the connection.
@@ -114,12 +120,21 @@ namespace CRDebug.Tests
 				Assert.Equal(2.5f, table.Rows[1]["f"]);
 				Assert.Equal(new float[] {0.25f, -3f}, ((FloatVector) table.Rows[0]["v"]).v);
 
-				// the next client is served after it
+				// the next client is served after it, declares again and sends a packet in two segments
 				client = new Client(port);
 				client.Send("CONN");
 				Assert.Equal("HELO", client.Reply(6));
+				client.Send("DECL", (int) DataType.FloatVector, "v");
+				client.Send("BEGF");
+				byte[] packet = client.Packet("SETV", (int) DataType.FloatVector, "v", 1, 7f);
+				client.socket.Send(packet, 12, SocketFlags.None);
+				Thread.Sleep(200);
+				client.socket.Send(packet, 12, packet.Length - 12, SocketFlags.None);
 				client.Send("QUIT");
 				Assert.Equal("RPOK", client.Reply(5));
+				Ui.Until(delegate { return table.Rows.Count == 3 && !(table.Rows[2]["v"] is System.DBNull); });
+				Assert.Equal(3, DebuggerCore.varDefs.Count);
+				Assert.Equal(new float[] {7f}, ((FloatVector) table.Rows[2]["v"]).v);
 			}
 			finally { Ui.Stop(form); }
 		}
@@ -171,10 +186,18 @@ namespace CRDebug.Tests
 				client.Reply(6);
 				client.Close();
 
+				// a client that resets the connection
+				client = new Client(port);
+				client.Send("CONN");
+				client.Reply(6);
+				client.socket.LingerState = new LingerOption(true, 0);
+				client.Close();
+
 				client = new Client(port);
 				client.Send("CONN");
 				Assert.Equal("HELO", client.Reply(6));
 				Ui.Until(delegate { return Ui.Log(form).Contains("Connection reset by peer"); });
+				client.Close();
 			}
 			finally { Ui.Stop(form); }
 		}

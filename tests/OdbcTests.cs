@@ -1,5 +1,7 @@
 using System.Data;
 using System.Data.Odbc;
+using System.Globalization;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -45,14 +47,20 @@ namespace CRDebug.Tests
 					pos.v[0] = f + 0.125f;
 					pos.v[1] = -f;
 					DebuggerCore.DT_SetValue("label", "frame " + f);
-					DebuggerCore.DT_SetValue("speed", f * 1.5f);
+					// frame 0 leaves speed unset
+					if (f > 0)
+						DebuggerCore.DT_SetValue("speed", f * 1.5f);
 					DebuggerCore.DT_SetValue("pos", pos);
 				}
 
 				object lastFrame = DebuggerCore.dataTable.Rows[2]["Frame"];
 				ODBCForm odbc = Connect();
 				Ui.Get<ComboBox>(odbc, "c_tables").Text = "crd_run";
-				Assert.Equal("All data sucessfully inserted!", Answer(odbc, "c_btnSend"));
+				// numbers are saved the same under a culture with a decimal comma
+				CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+				try { Assert.Equal("All data sucessfully inserted!", Answer(odbc, "c_btnSend")); }
+				finally { Thread.CurrentThread.CurrentCulture = culture; }
 				odbc.Close();
 				Assert.EndsWith("Data connection closed...\r\n", Ui.Log(form));
 				Assert.Equal("label String;speed Float;pos FloatVector;",
@@ -71,6 +79,7 @@ namespace CRDebug.Tests
 				Assert.Equal(lastFrame, table.Rows[2]["Frame"]);
 				Assert.Equal("frame 1", table.Rows[1]["label"]);
 				Assert.Equal(3f, table.Rows[2]["speed"]);
+				Assert.Equal(System.DBNull.Value, table.Rows[0]["speed"]);
 				Assert.Equal(new float[] {2.125f, -2f}, ((FloatVector) table.Rows[2]["pos"]).v);
 				Assert.Equal(typeof(FloatVector), table.Columns["pos"].DataType);
 			}
@@ -94,6 +103,8 @@ namespace CRDebug.Tests
 				Ui.Get<ComboBox>(odbc, "c_tables").Text = "two words";
 				Assert.Equal("Table name may contain only letters, digits and underscores.", Answer(odbc, "c_btnSend"));
 				Assert.Equal("Table name may contain only letters, digits and underscores.", Answer(odbc, "c_btnRetr"));
+				Ui.Get<ComboBox>(odbc, "c_connStr").Text = "Dsn=Datastor;Uid";
+				Assert.Contains("Format of the initialization string", Answer(odbc, "c_btnConn"));
 				Ui.Get<ComboBox>(odbc, "c_connStr").Text = "Dsn=NoSuchSource";
 				Assert.Contains("Data source name not found", Answer(odbc, "c_btnConn"));
 				odbc.Close();

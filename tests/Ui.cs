@@ -39,6 +39,10 @@ namespace CRDebug.Tests
 			// Lines from a comm thread that outlives the form go nowhere.
 			Console.SetOut(TextWriter.Null);
 			form.Close();
+			// and the comm thread that Close stops has ended before the next test routes them to its pane
+			Thread comm = Get<Thread>(DebuggerCore.instance, "commThread");
+			if (comm != null)
+				comm.Join(2000);
 		}
 
 		public static string Log(MainForm form)
