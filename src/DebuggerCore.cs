@@ -167,7 +167,7 @@ namespace CRDebug
 					
 					// receive rest of packet if necessary
 					if (headerdata[4] > 0)
-						ReceiveAll(packetdata, (int) headerdata[4]);
+						ReceiveAll(packetdata, headerdata[4]);
 					// The reader spans only the current payload, so no bytes of an earlier packet are read.
 					BinaryReader br = new BinaryReader(new MemoryStream(packetdata, 0, headerdata[4]), Encoding.ASCII);
 
