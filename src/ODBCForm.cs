@@ -362,13 +362,13 @@ namespace CRDebug
 			else if (sender == c_btnRetr)
 			{
 				OdbcDataReader rdr = null;
-				string desttable = c_tables.Text;
-				if (desttable.Length == 0)
+				string srctable = c_tables.Text;
+				if (srctable.Length == 0)
 				{
 					MessageBox.Show("Please specify the source table first.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					return;
 				}
-				if (!IsValidTableName(desttable))
+				if (!IsValidTableName(srctable))
 				{
 					MessageBox.Show("Table name may contain only letters, digits and underscores.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					return;
@@ -383,7 +383,7 @@ namespace CRDebug
 					// read table schema from management table to guess what is what
 					OdbcCommand cmdTable =
 						new OdbcCommand("SELECT TableSchema FROM CRDTableInfo WHERE TableName = ?", conn);
-					cmdTable.Parameters.Add(new OdbcParameter("TableName", desttable));
+					cmdTable.Parameters.Add(new OdbcParameter("TableName", srctable));
 					rdr = cmdTable.ExecuteReader();
 					if (rdr.Read())
 					{
@@ -397,7 +397,7 @@ namespace CRDebug
 							DebuggerCore.DT_AddColumn(vardescr[i], (DataType)Enum.Parse(typeof(DataType), vardescr[i + 1]));
 						rdr.Close();
 						// get all rows from the table
-						cmdTable.CommandText = "SELECT * FROM `" + desttable + "`";
+						cmdTable.CommandText = "SELECT * FROM `" + srctable + "`";
 						cmdTable.Parameters.Clear();
 						rdr = cmdTable.ExecuteReader();
 						while (rdr.Read())
